@@ -75,7 +75,7 @@ namespace DNGShellHandler
                     foundMainThumb = ifd.Any(e => e.TagID == IFDTagID.NewSubfileType && e.ValueOffset == 1);
                 } while (ifdOffset > 0 && !foundMainThumb && !visitedOffsets.Contains(ifdOffset));
                 if (!foundMainThumb)
-                    return null;
+                    throw new Exception("No main thumbnail IFD");
 
                 //Record orientation
                 uint orient = 1; //1-8 indicates rotation type
