@@ -116,6 +116,9 @@ namespace DNGShellHandler.Tests
             Bitmap b = Thumb(MakeDng(orientation: 6), 10);
             Assert.Equal(new Size(6, 10), b.Size);
             Assert.Equal(new[] { Red, Green, Blue }, new[] { At(b, 0, 0), At(b, 5, 0), At(b, 5, 9) });
+            b = Thumb(MakeDng(orientation: 5), 10);
+            Assert.Equal(new Size(6, 10), b.Size);
+            Assert.Equal(new[] { Green, Red, Blue }, new[] { At(b, 0, 0), At(b, 5, 0), At(b, 0, 9) });
         }
 
         [Fact]
