@@ -122,8 +122,10 @@ namespace DNGShellHandler
                     if (d.IsJPGCompressed)
                     {
                         using (MemoryStream ms = new MemoryStream(t))
+                        using (Image img = Image.FromStream(ms, true, true))
                         {
-                            result = Image.FromStream(ms, true, true) as Bitmap;
+                            //Copy so the bitmap no longer needs the stream
+                            result = new Bitmap(img);
                         }
                     }
                     else

@@ -59,6 +59,9 @@ namespace DNGShellHandler
         /// <returns>4-byte longs</returns>
         public uint[] ReadUIntArray(IFDEntry e)
         {
+            //A single 4-byte value is stored inline instead of at an offset
+            if (e.ValueCount == 1)
+                return new uint[] { e.ValueOffset };
             if ((ulong)e.ValueOffset + (ulong)e.ValueCount * 4 > (ulong)fs.Length)
                 throw new EndOfStreamException("IFD value array extends past the end of the file");
             uint[] subIFDOffsets = new uint[e.ValueCount];

@@ -17,7 +17,7 @@ namespace DNGShellHandler.Tests
     {
         const int Red = 0xFF0000, Green = 0x00FF00, Blue = 0x0000FF;
 
-        static string MakeDng(bool bigEndian = false, uint orientation = 1, uint rgbCount = 180, uint mainType = 1)
+        static string MakeDng(bool bigEndian = false, uint orientation = 1, uint rgbCount = 180, uint mainType = 1, bool oneSubIfd = false)
         {
             var f = new List<byte>(new byte[8]);
             void Put(uint v, int n) { for (int k = 0; k < n; k++) f.Add((byte)(v >> 8 * (bigEndian ? n - 1 - k : k))); }
@@ -57,7 +57,7 @@ namespace DNGShellHandler.Tests
             Put(raw, 4); Put(jpgIfd, 4);
             uint ifd0 = Ifd(new uint[] { 0xFE, 4, 1, mainType }, new uint[] { 0x100, 3, 1, 10 }, new uint[] { 0x101, 3, 1, 6 },
                 new uint[] { 0x103, 3, 1, 1 }, new uint[] { 0x111, 4, 1, rgbAt }, new uint[] { 0x112, 3, 1, orientation },
-                new uint[] { 0x115, 3, 1, 3 }, new uint[] { 0x117, 4, 1, rgbCount }, new uint[] { 0x14A, 4, 2, subIfds });
+                new uint[] { 0x115, 3, 1, 3 }, new uint[] { 0x117, 4, 1, rgbCount }, oneSubIfd ? new uint[] { 0x14A, 4, 1, jpgIfd } : new uint[] { 0x14A, 4, 2, subIfds });
             byte marker = bigEndian ? (byte)0x4D : (byte)0x49;
             List<byte> body = f;
             f = new List<byte> { marker, marker };
@@ -85,6 +85,7 @@ namespace DNGShellHandler.Tests
             Assert.Equal(new Size(8, 5), Thumb(dng, 8).Size); // RGB thumbnail 10x6
             Assert.Equal(new Size(20, 15), Thumb(dng, 20).Size); // JPEG preview 40x30
             Assert.Equal(new Size(40, 30), Thumb(dng, 100).Size);
+            Assert.Equal(new Size(20, 15), Thumb(MakeDng(oneSubIfd: true), 20).Size); // SubIFD offset inline
         }
 
         [Fact]
