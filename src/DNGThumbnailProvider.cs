@@ -24,12 +24,10 @@ namespace DNGShellHandler
 
         public Bitmap ConstructBitmap(FileInfo info, int sideSize)
         {
-            Bitmap result = null;
             using (FileStream fs = new FileStream(info.FullName, FileMode.Open, FileAccess.Read))
             {
-                result = ConstructBitmap(fs, sideSize);
+                return ConstructBitmap(fs, sideSize);
             }
-            return result;
         }
 
         #endregion
@@ -38,12 +36,10 @@ namespace DNGShellHandler
 
         public Bitmap ConstructBitmap(ShellObject shellObject, int sideSize)
         {
-            Bitmap result = null;
             using (FileStream fs = new FileStream(shellObject.ParsingName, FileMode.Open, FileAccess.Read))
             {
-                result = ConstructBitmap(fs, sideSize);
+                return ConstructBitmap(fs, sideSize);
             }
-            return result;
         }
 
         #endregion

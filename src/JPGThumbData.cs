@@ -23,7 +23,7 @@ namespace DNGShellHandler
         public static JPGThumbData Search(TIFFFile dng, IFDEntry[] entries)
         {
             if (!entries.Any(e => e.TagID == IFDTagID.NewSubfileType && e.ValueOffset == 1)
-                || !entries.Any(e2 => e2.TagID == IFDTagID.Compression))
+                || !entries.Any(e => e.TagID == IFDTagID.Compression))
                 return null; //Not a thumbnail
             uint compression = entries.First(e => e.TagID == IFDTagID.Compression).ValueOffset;
             switch (compression)
@@ -39,12 +39,10 @@ namespace DNGShellHandler
                     {
                         Height = entries.First(e => e.TagID == IFDTagID.ImageLength).ValueOffset,
                         Width = entries.First(e => e.TagID == IFDTagID.ImageWidth).ValueOffset,
-                        IsJPGCompressed = compression == 7
+                        IsJPGCompressed = compression == 7,
+                        Offset = entries.First(e => e.TagID == IFDTagID.StripOffsets).ValueOffset,
+                        Length = entries.First(e => e.TagID == IFDTagID.StripByteCounts).ValueOffset
                     };
-                    IFDEntry temp = entries.First(e => e.TagID == IFDTagID.StripOffsets);
-                    d.Offset = temp.ValueOffset;
-                    temp = entries.First(e => e.TagID == IFDTagID.StripByteCounts);
-                    d.Length = temp.ValueOffset;
                     if (!d.IsJPGCompressed && (((ulong)d.Width * d.Height * 3) != d.Length))
                         d = null; //Discard if both sizes don't check out
                     return d;
