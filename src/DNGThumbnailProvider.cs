@@ -173,13 +173,13 @@ namespace DNGShellHandler
                         case 4: //Flip + 180deg
                             result.RotateFlip(RotateFlipType.Rotate180FlipX);
                             break;
-                        case 5: //Rot270 Flip
+                        case 5: //Flip Rot90
                             result.RotateFlip(RotateFlipType.Rotate90FlipX);
                             break;
                         case 6: //rotate 90deg
                             result.RotateFlip(RotateFlipType.Rotate90FlipNone);
                             break;
-                        case 7: //Flip Rot90
+                        case 7: //Rot270 Flip
                             result.RotateFlip(RotateFlipType.Rotate270FlipX);
                             break;
                         case 8: //rotate 270deg
