@@ -138,7 +138,7 @@ namespace DNGShellHandler
                         IntPtr ptr = bitData.Scan0;
                         //Copy row by row since bitmap rows are padded to 4 bytes
                         int rowLength = (int)d.Width * 3;
-                        for (int row = 0; row < (int)d.Height; row++)
+                        for (int row = 0; row < d.Height; row++)
                             Marshal.Copy(t, row * rowLength, ptr + row * bitData.Stride, rowLength);
                         result.UnlockBits(bitData);
                     }

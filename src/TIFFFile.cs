@@ -62,7 +62,7 @@ namespace DNGShellHandler
             //A single 4-byte value is stored inline instead of at an offset
             if (e.ValueCount == 1)
                 return new uint[] { e.ValueOffset };
-            if ((ulong)e.ValueOffset + (ulong)e.ValueCount * 4 > (ulong)fs.Length)
+            if (e.ValueOffset + (ulong)e.ValueCount * 4 > (ulong)fs.Length)
                 throw new EndOfStreamException("IFD value array extends past the end of the file");
             uint[] subIFDOffsets = new uint[e.ValueCount];
             fs.Seek(e.ValueOffset, SeekOrigin.Begin);
